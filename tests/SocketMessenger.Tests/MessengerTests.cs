@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SocketMessenger.Tests
+{
+    public class MessengerTests
+    {
+        // Starts the program as its users do, with standard input closed so the final
+        // Console.Read returns; the program must exit on its own within the time-out.
+        static string Run(params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet");
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SocketMessenger.dll"));
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardInput = true;
+            using (Process p = Process.Start(info))
+            {
+                p.StandardInput.Close();
+                Task<string> output = p.StandardOutput.ReadToEndAsync();
+                bool exited = p.WaitForExit(60000);
+                if (!exited)
+                    p.Kill(true);
+                Assert.True(exited, "program did not exit:\n" + output.Result);
+                Assert.Equal(0, p.ExitCode);
+                return output.Result;
+            }
+        }
+
+        static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void ArgumentChecks()
+        {
+            string port = FreePort().ToString();
+            string usage = Run(port, "127.0.0.1");
+            Assert.Contains("Please enter:", usage);
+            Assert.Contains("listenting-port destination-ipAddress destination-port number-of-messages", usage);
+
+            string badPort = Run(port, "127.0.0.1", "x", "2");
+            Assert.Contains("The input string 'x' was not in a correct format.", badPort);
+            Assert.Contains("press any key to quit", badPort);
+        }
+    }
+}
