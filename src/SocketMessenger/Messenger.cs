@@ -123,8 +123,8 @@ namespace SocketMessenger
         }
         private void SendProc()
         {
-            // IsSending is never cleared here, so this thread keeps blocking in deQ after the last
-            // message.
+            // IsSending is never cleared here, so this thread blocks in deQ after the last message;
+            // it is a background thread, so that does not keep the program alive.
             while(IsSending)
             {
                 sendMsg = sendQ.deQ();
@@ -141,6 +141,7 @@ namespace SocketMessenger
         {
             IsSending = true;
             Thread sendThrd = new Thread(SendProc);
+            sendThrd.IsBackground = true;
             sendThrd.Start();
         }
         //----------< listener proc consumes ClientHandler's >----------
@@ -316,6 +317,7 @@ namespace SocketMessenger
                 Console.WriteLine();
 
                 Thread listener = new Thread(msg.listenProc);
+                listener.IsBackground = true;
                 try
                 {
                     // The listener's port is bound inside listenProc on the new thread, so a port

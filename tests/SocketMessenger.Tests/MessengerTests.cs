@@ -54,5 +54,36 @@ namespace SocketMessenger.Tests
             Assert.Contains("The input string 'x' was not in a correct format.", badPort);
             Assert.Contains("press any key to quit", badPort);
         }
+
+        [Fact]
+        public void SendsMessagesToItselfAndExits()
+        {
+            string port = FreePort().ToString();
+            string output = Run(port, "127.0.0.1", port, "3");
+            Assert.Contains("<msg>message #1</msg>", output);
+            Assert.Contains("<msg>message #2</msg>", output);
+            Assert.Contains("<msg>message #3</msg>", output);
+            Assert.Contains("<msg>quit</msg>", output);
+        }
+
+        [Fact]
+        public void ConnectionErrorsAreReportedAndExit()
+        {
+            string listen = FreePort().ToString();
+            string nobody = FreePort().ToString();
+            Assert.Contains("connection attempt aborted after 100 retries", Run(listen, "127.0.0.1", nobody, "2"));
+
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                string port = ((IPEndPoint)taken.LocalEndpoint).Port.ToString();
+                Assert.Contains("another listener is using port " + port, Run(port, "127.0.0.1", port, "2"));
+            }
+            finally
+            {
+                taken.Stop();
+            }
+        }
     }
 }
