@@ -29,6 +29,10 @@ namespace SocketMessenger
                 // Reads one byte at a time so that no bytes belonging to the next message are
                 // consumed.
                 int numRead = recvSocket.Receive(buf, 0, 1, SocketFlags.None);
+                // No byte read means the peer closed the connection without sending quit;
+                // the caller's catch reports that as a shutdown.
+                if (numRead == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
                 // Each byte maps directly to one char, matching the ASCII encoding used by the
                 // sender.
                 ch = (char)buf[0];
@@ -74,6 +78,10 @@ namespace SocketMessenger
                 Console.Write("\n\n  server shut down unexpectedly\n\n");
                 return;
             }
+            finally
+            {
+                recvSocket.Close();
+            }
         }
     }
 
@@ -101,6 +109,7 @@ namespace SocketMessenger
         public void close()
         {
             server.Stop();
+            client.Close();
         }
         public bool connect(string ip, int port)
         {
@@ -113,6 +122,7 @@ namespace SocketMessenger
             }
             catch (Exception ex)
             {
+                client.Close();
                 return false;
             }
             return true;
@@ -185,10 +195,9 @@ namespace SocketMessenger
         public int clientProc()
         {
             int failedAttemptsCount = 0;
-            // Non-short-circuit & means the counter is incremented even on a successful connect;
-            // with MaxConnectRetries of 100, success on the first try leaves the count at 1, and
-            // 100 failures leave it at 100.
-            while(!connect(destIPaddr,destPort) & (++failedAttemptsCount < MaxConnectRetries))
+            // Short-circuit && counts failed connects only; with MaxConnectRetries of 100,
+            // success on the first try leaves the count at 0, and 100 failures leave it at 100.
+            while(!connect(destIPaddr,destPort) && (++failedAttemptsCount < MaxConnectRetries))
             { 
                 Console.Write("\n  {0} failures to connect", failedAttemptsCount);
                 Thread.Sleep(100);

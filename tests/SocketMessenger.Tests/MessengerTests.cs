@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -14,6 +16,12 @@ namespace SocketMessenger.Tests
         // Console.Read returns; the program must exit on its own within the time-out.
         static string Run(params string[] args)
         {
+            return Run(null, args);
+        }
+
+        // As Run, calling whileRunning once the program has started.
+        static string Run(Action whileRunning, params string[] args)
+        {
             ProcessStartInfo info = new ProcessStartInfo("dotnet");
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SocketMessenger.dll"));
             foreach (string arg in args)
@@ -24,6 +32,8 @@ namespace SocketMessenger.Tests
             {
                 p.StandardInput.Close();
                 Task<string> output = p.StandardOutput.ReadToEndAsync();
+                if (whileRunning != null)
+                    whileRunning();
                 bool exited = p.WaitForExit(60000);
                 if (!exited)
                     p.Kill(true);
@@ -71,7 +81,26 @@ namespace SocketMessenger.Tests
         {
             string listen = FreePort().ToString();
             string nobody = FreePort().ToString();
-            Assert.Contains("connection attempt aborted after 100 retries", Run(listen, "127.0.0.1", nobody, "2"));
+            // A peer that closes its connection part-way through a message, without quit.
+            Action peerCloses = () =>
+            {
+                for (int tries = 0; ; ++tries)
+                {
+                    try
+                    {
+                        using (TcpClient peer = new TcpClient("127.0.0.1", Convert.ToInt32(listen)))
+                            peer.GetStream().Write(Encoding.ASCII.GetBytes("<msg>message"));
+                        return;
+                    }
+                    catch (SocketException) when (tries < 100)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+            };
+            string aborted = Run(peerCloses, listen, "127.0.0.1", nobody, "2");
+            Assert.Contains("connection attempt aborted after 100 retries", aborted);
+            Assert.Contains("server shut down unexpectedly", aborted);
 
             TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
             taken.Start();
