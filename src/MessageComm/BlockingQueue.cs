@@ -16,8 +16,7 @@ namespace MessageComm
 
         public BlockingQueue()
         {
-            Queue q = new Queue();
-            blockingQ = q;
+            blockingQ = new Queue();
             ev = new ManualResetEvent(false);
         }
 
