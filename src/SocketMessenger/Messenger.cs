@@ -67,7 +67,7 @@ namespace SocketMessenger
                 while (msg != "<msg>quit</msg>")
                 {
                     msg = GetMessage();
-                    Console.Write("\n  {0}", msg.ToString());
+                    Console.Write("\n  {0}", msg);
                     // The pause slows the echo so the output can be watched interleaving with the
                     // other side.
                     Thread.Sleep(200);
